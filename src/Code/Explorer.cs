@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Linq;
 using Excel = Microsoft.Office.Interop.Excel;
 using log4net;
+using CaldaRen.Code.WindowsAPI;
 
 
 
@@ -298,7 +299,7 @@ namespace CaldaRen.Code
                 for (int i = 0; i < _columns.Count; i++)
                 {
                     key.SetValue("Column" + i.ToString(), _columns[i].Width);
-                    columnOrder[i] = _treeView.Columns.IndexOf(_columns[i]).ToString();
+                    columnOrder[i] = _columns.IndexOf(_treeView.Columns[i]).ToString();
                 }
                 key.SetValue("ColumnOrder", string.Join(".", columnOrder));
             }
