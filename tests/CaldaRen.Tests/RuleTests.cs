@@ -207,5 +207,62 @@ namespace CaldaRen.Tests
 				Assert.False(ok.Enabled);
 			}
 		}
+	
+		static void SelectElement(Explorer explorer, string text)
+		{
+			var tree = Host.Field<Aga.Controls.Tree.TreeViewAdv>(explorer, "_treeView");
+			tree.SelectedNode = tree.FindNodeByTag(Host.Field<Parser>(explorer, "_parser").DeepList.First(e => e.DisplayElement == text));
+		}
+
+		[Fact]
+		public void Selector_WithHighlightingOff_SelectsWithoutColour()
+		{
+			FieldInfo highlight = typeof(Settings).GetField("_highlightCells", BindingFlags.NonPublic | BindingFlags.Static);
+			using (var host = new Host())
+			{
+				highlight.SetValue(null, false);
+				Range a1 = host.Sheet(1).get_Range("A1");
+				object colour = a1.Interior.Color;
+				SelectElement(host.Explore(host.Sheet(1).get_Range("B1")), "A1:A3");
+				Assert.Equal("$A$1:$A$3", ((Range)host.App.Selection).get_Address());
+				Assert.Equal(colour, a1.Interior.Color);
+			}
+		}
+
+		[Fact]
+		public void Selector_CellsHeldByTwoExplorers_GetTheirColourBackWhenBothClose()
+		{
+			using (var host = new Host())
+			{
+				Range a1 = host.Sheet(1).get_Range("A1");
+				object colour = a1.Interior.Color;
+				Explorer parent = host.Explore(host.Sheet(1).get_Range("B1"));
+				SelectElement(parent, "A1:A3");
+				object highlighted = a1.Interior.Color;
+				Explorer child = host.Explore(a1);
+				Assert.Equal(highlighted, a1.Interior.Color);
+				parent.Close();
+				Assert.Equal(colour, a1.Interior.Color);
+				child.Close();
+				Assert.Equal(colour, a1.Interior.Color);
+			}
+		}
+
+		[Fact]
+		public void History_PassesOverCellsOfClosedWorkbooks()
+		{
+			using (var host = new Host())
+			{
+				host.Explore(host.Sheet(1).get_Range("B1")).Close();
+				Workbook other = host.App.Workbooks.Add();
+				Range cell = ((Worksheet)other.Worksheets[1]).get_Range("A1");
+				cell.Formula = "=1+1";
+				host.Explore(cell).Close();
+				other.Close();
+				host.Select(host.Sheet(1).get_Range("A3"));
+				host.App.SendKeys("%q");
+				Assert.Equal("$B$1", host.App.ActiveCell.get_Address());
+			}
+		}
 	}
 }
