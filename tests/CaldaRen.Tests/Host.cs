@@ -84,6 +84,22 @@ namespace CaldaRen.Tests
 			_messages.Dispose();
 		}
 
+		public static Aga.Controls.Tree.TreeViewAdv Tree(Explorer explorer)
+		{
+			return Field<Aga.Controls.Tree.TreeViewAdv>(explorer, "_treeView");
+		}
+
+		public static Element Find(Explorer explorer, string text)
+		{
+			return Field<Parser>(explorer, "_parser").DeepList.First(e => e.DisplayElement == text);
+		}
+
+		/// <summary>Selects the element in the explorer's tree, as a click on it does.</summary>
+		public static void SelectElement(Explorer explorer, string text)
+		{
+			Tree(explorer).SelectedNode = Tree(explorer).FindNodeByTag(Find(explorer, text));
+		}
+
 		public static T Field<T>(object target, string name)
 		{
 			return (T)target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);

@@ -15,21 +15,6 @@ namespace CaldaRen.Tests
 	/// </summary>
 	public class JobTests
 	{
-		static TreeViewAdv Tree(Explorer explorer)
-		{
-			return Host.Field<TreeViewAdv>(explorer, "_treeView");
-		}
-
-		static Element Find(Explorer explorer, string text)
-		{
-			return Host.Field<Parser>(explorer, "_parser").DeepList.First(e => e.DisplayElement == text);
-		}
-
-		static void Select(Explorer explorer, Element element)
-		{
-			Tree(explorer).SelectedNode = Tree(explorer).FindNodeByTag(element);
-		}
-
 		[Fact]
 		public void Load_ConnectStartsTheAddin()
 		{
@@ -56,12 +41,12 @@ namespace CaldaRen.Tests
 				Element root = Host.Field<Parser>(explorer, "_parser").RootElement;
 				Assert.Equal("12.05", root.DisplayValue);
 				Assert.Equal("formula", root.DisplayInfo);
-				Element range = Find(explorer, "A1:A3");
+				Element range = Host.Find(explorer, "A1:A3");
 				Assert.Equal("number1", range.DisplayInfo);
 				Assert.Equal("{1;2;3}", range.DisplayValue);
 				Assert.Equal("A1:A3", range.DisplayLocation);
-				Assert.Equal("value_if_true", Find(explorer, "Rate").DisplayInfo);
-				Assert.Equal("0.05", Find(explorer, "Rate").DisplayValue);
+				Assert.Equal("value_if_true", Host.Find(explorer, "Rate").DisplayInfo);
+				Assert.Equal("0.05", Host.Find(explorer, "Rate").DisplayValue);
 
 				Dialogs.Messages.Clear();
 				host.Book.Close();
@@ -79,7 +64,7 @@ namespace CaldaRen.Tests
 				Range a1 = host.Sheet(1).get_Range("A1");
 				object colour = a1.Interior.Color;
 				Explorer explorer = host.Explore(host.Sheet(1).get_Range("B1"));
-				Select(explorer, Find(explorer, "A1:A3"));
+				Host.SelectElement(explorer, "A1:A3");
 				Assert.Equal("$A$1:$A$3", ((Range)host.App.Selection).get_Address());
 				Assert.NotEqual(colour, a1.Interior.Color);
 				explorer.Close();
@@ -95,7 +80,7 @@ namespace CaldaRen.Tests
 				Explorer explorer = host.Explore(host.Sheet(1).get_Range("B1"));
 				var text = Host.Field<RichTextBox>(explorer, "_textBox");
 				text.Select(text.Text.IndexOf("Rate") + 1, 0);
-				Assert.Same(Find(explorer, "Rate"), Tree(explorer).SelectedNode.Tag);
+				Assert.Same(Host.Find(explorer, "Rate"), Host.Tree(explorer).SelectedNode.Tag);
 			}
 		}
 
@@ -105,9 +90,9 @@ namespace CaldaRen.Tests
 			using (var host = new Host())
 			{
 				Explorer parent = host.Explore(host.Sheet(1).get_Range("B1"));
-				Select(parent, Find(parent, "A1:A3"));
+				Host.SelectElement(parent, "A1:A3");
 				typeof(Control).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
-					.Invoke(Tree(parent), new object[] { EventArgs.Empty });
+					.Invoke(Host.Tree(parent), new object[] { EventArgs.Empty });
 				Explorer child = host.Manager.VisibleExplorers.Last();
 				Assert.NotSame(parent, child);
 				Assert.Equal("1", Host.Field<RichTextBox>(child, "_textBox").Text);
@@ -129,7 +114,7 @@ namespace CaldaRen.Tests
 				precise.Checked = !precise.Checked;
 				Assert.True(Settings.PreciseEvaluation);
 				Assert.Equal("12.05", Host.Field<Parser>(explorer, "_parser").RootElement.DisplayValue);
-				Assert.Equal("6", Find(explorer, "SUM(A1:A3)").DisplayValue);
+				Assert.Equal("6", Host.Find(explorer, "SUM(A1:A3)").DisplayValue);
 				Assert.Equal("=SUM(A1:A3)*2+IF(B2>0,Rate,\"x\")", b1.Formula);
 				Assert.Equal("0.00", b1.NumberFormat);
 				Assert.Equal(XlCalculation.xlCalculationAutomatic, host.App.Calculation);
@@ -145,7 +130,7 @@ namespace CaldaRen.Tests
 				Explorer first = host.Explore(host.Sheet(1).get_Range("B1"));
 				first.Size = new Size(600, 400);
 				Host.Field<SplitContainer>(first, "_split").SplitterDistance = 200;
-				TreeViewAdv tree = Tree(first);
+				TreeViewAdv tree = Host.Tree(first);
 				var columns = tree.Columns.ToList();
 				columns[2].Width = 150;
 				tree.Columns.Clear();
@@ -156,8 +141,8 @@ namespace CaldaRen.Tests
 				Explorer second = host.Explore(host.Sheet(1).get_Range("B1"));
 				Assert.Equal(new Size(600, 400), second.Size);
 				Assert.Equal(200, Host.Field<SplitContainer>(second, "_split").SplitterDistance);
-				Assert.Equal("Value", Tree(second).Columns[0].Header);
-				Assert.Equal(150, Tree(second).Columns[0].Width);
+				Assert.Equal("Value", Host.Tree(second).Columns[0].Header);
+				Assert.Equal(150, Host.Tree(second).Columns[0].Width);
 			}
 		}
 

@@ -208,12 +208,6 @@ namespace CaldaRen.Tests
 			}
 		}
 	
-		static void SelectElement(Explorer explorer, string text)
-		{
-			var tree = Host.Field<Aga.Controls.Tree.TreeViewAdv>(explorer, "_treeView");
-			tree.SelectedNode = tree.FindNodeByTag(Host.Field<Parser>(explorer, "_parser").DeepList.First(e => e.DisplayElement == text));
-		}
-
 		[Fact]
 		public void Selector_WithHighlightingOff_SelectsWithoutColour()
 		{
@@ -223,7 +217,7 @@ namespace CaldaRen.Tests
 				highlight.SetValue(null, false);
 				Range a1 = host.Sheet(1).get_Range("A1");
 				object colour = a1.Interior.Color;
-				SelectElement(host.Explore(host.Sheet(1).get_Range("B1")), "A1:A3");
+				Host.SelectElement(host.Explore(host.Sheet(1).get_Range("B1")), "A1:A3");
 				Assert.Equal("$A$1:$A$3", ((Range)host.App.Selection).get_Address());
 				Assert.Equal(colour, a1.Interior.Color);
 			}
@@ -237,7 +231,7 @@ namespace CaldaRen.Tests
 				Range a1 = host.Sheet(1).get_Range("A1");
 				object colour = a1.Interior.Color;
 				Explorer parent = host.Explore(host.Sheet(1).get_Range("B1"));
-				SelectElement(parent, "A1:A3");
+				Host.SelectElement(parent, "A1:A3");
 				object highlighted = a1.Interior.Color;
 				Explorer child = host.Explore(a1);
 				Assert.Equal(highlighted, a1.Interior.Color);
