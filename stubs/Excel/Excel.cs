@@ -211,6 +211,7 @@ namespace Microsoft.Office.Interop.Excel
 				return book;
 			}
 			book.X = new XLWorkbook(path);
+			book.X.RecalculateAllFormulas();
 			app.Books.Add(book);
 			book.Activate();
 			return book;
