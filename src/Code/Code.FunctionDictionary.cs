@@ -18,11 +18,13 @@ namespace CaldaRen.Code
 		{
 			Assembly asm = Assembly.GetExecutingAssembly();
 			Stream resource = asm.GetManifestResourceStream(asm.GetName().Name + ".ExcelFunctions.resources");
-			ResourceReader reader = new ResourceReader(resource);
-			foreach (System.Collections.DictionaryEntry entry in reader)
+			using (ResourceReader reader = new ResourceReader(resource))
 			{
-				ExcelFunction f = new ExcelFunction((string)entry.Key, (string)entry.Value);
-				_dict.Add(f.Name, f);
+				foreach (System.Collections.DictionaryEntry entry in reader)
+				{
+					ExcelFunction f = new ExcelFunction((string)entry.Key, (string)entry.Value);
+					_dict.Add(f.Name, f);
+				}
 			}
 		}
 

@@ -90,13 +90,13 @@ namespace CaldaRen.Code
 
 			string[] partsA = versionA.Split('.');
 			string[] partsB = versionB.Split('.');
-			// Only the shorter list of parts is compared, so "1.2" and "1.2.5" compare equal. An
+			// A missing part counts as 0, so "1.2" is older than "1.2.5" and equal to "1.2.0". An
 			// empty part, as from "1..2" or an empty string, makes Convert.ToInt32 throw
 			// FormatException.
-			for (int i = 0; i < Math.Min(partsA.Length, partsB.Length); ++i)
+			for (int i = 0; i < Math.Max(partsA.Length, partsB.Length); ++i)
 			{
-				int a = Convert.ToInt32(partsA[i]);
-				int b = Convert.ToInt32(partsB[i]);
+				int a = i < partsA.Length ? Convert.ToInt32(partsA[i]) : 0;
+				int b = i < partsB.Length ? Convert.ToInt32(partsB[i]) : 0;
 				if (a > b)
 					return +1;
 				else if (a < b)
@@ -145,8 +145,9 @@ namespace CaldaRen.Code
 		{
 			get
 			{
-				// The parent key returned by RegistryKeyApplication is never closed here.
-				return RegistryKeyApplication.CreateSubKey(RegValueName.Settings);
+				// The parent key is closed here; the returned subkey stays open for the caller.
+				using (RegistryKey key = RegistryKeyApplication)
+					return key.CreateSubKey(RegValueName.Settings);
 			}
 		}
 

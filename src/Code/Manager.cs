@@ -233,7 +233,8 @@ namespace CaldaRen.Code
                     log.InfoFormat("Setting up shortcut key to Go Back: key: {0} macro: {1}", Settings.ShortcutGoBack,
                         "CaldaRen.xlam!" + "CaldaRenGoBack");
                     this._app.OnKey(Settings.ShortcutGoBack, "CaldaRen.xlam!" + "CaldaRenGoBack");
-                    if (this._shortcutGoBack != string.Empty)
+                    // The old key is kept when Explore has just taken it, as when the two are swapped.
+                    if (this._shortcutGoBack != string.Empty && this._shortcutGoBack != this._shortcutExplore)
                     {
                         try
                         {
@@ -455,17 +456,18 @@ namespace CaldaRen.Code
                         WebRequest.DefaultWebProxy.Credentials = CredentialCache.DefaultNetworkCredentials;
                         request.Proxy = WebRequest.DefaultWebProxy;
 
-                        WebResponse response = request.GetResponse();
+                        using (WebResponse response = request.GetResponse())
+                        {
+                            log.Debug("Getting response stream");
+                            Stream stream = response.GetResponseStream();
 
-                        log.Debug("Getting response stream");
-                        Stream stream = response.GetResponseStream();
+                            log.Debug("Reading data");
+                            remoteVersion = new StreamReader(stream).ReadToEnd();
+                            log.DebugFormat("Remote version: {0}", remoteVersion);
 
-                        log.Debug("Reading data");
-                        remoteVersion = new StreamReader(stream).ReadToEnd();
-                        log.DebugFormat("Remote version: {0}", remoteVersion);
-
-                        stream.Close();
-                        log.Debug("Stream closed");
+                            stream.Close();
+                            log.Debug("Stream closed");
+                        }
                     }
                     catch (Exception exception)
                     {

@@ -404,19 +404,19 @@ namespace CaldaRen.Code
 
 			ReadForm();
 
-			if (_iconInRibbonGroup != iconState)
-			{
-				_manager.Ribbon.InvalidateControl("aex22Explore");
-			}
-
 			if (_manager.SetupExcelShortcuts())
 			{
 				UpdateRegistry();
+				if (_iconInRibbonGroup != iconState)
+				{
+					_manager.Ribbon.InvalidateControl("aex22Explore");
+				}
 			}
 			else
 			{
 				// Keeps the dialog open when the shortcuts cannot be applied, and nothing is
-				// written to the registry.
+				// written to the registry; the settings in memory go back to the stored ones.
+				ReadRegistry();
 				this.DialogResult = DialogResult.None;
 			}
 		}
@@ -475,6 +475,9 @@ namespace CaldaRen.Code
 			// OK stays disabled while either shortcut is empty or both are the same.
 			if (errorControls.Count > 0)
 			{
+				// A control that is now valid loses an error icon from an earlier check.
+				errMain.SetError(_comboExplore, "");
+				errMain.SetError(_comboGoBack, "");
 				foreach (Control control in errorControls)
 				{
 					errMain.SetIconAlignment(control, ErrorIconAlignment.TopLeft);

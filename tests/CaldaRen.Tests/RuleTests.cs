@@ -113,7 +113,8 @@ namespace CaldaRen.Tests
 		{
 			Assert.Equal(1, GL.CompareVersions("2.1", "2.0"));
 			Assert.Equal(-1, GL.CompareVersions("2.0 build 3", "2.0 build 4"));
-			Assert.Equal(0, GL.CompareVersions("2.0", "2.0 build 3"));
+			Assert.Equal(-1, GL.CompareVersions("2.0", "2.0 build 3"));
+			Assert.Equal(1, GL.CompareVersions("2.0 build 3", "2.0"));
 			Assert.Equal(0, GL.CompareVersions("2.0", "2.0"));
 			Assert.Equal(1, GL.CompareVersions("10.0", "9.5"));
 		}
