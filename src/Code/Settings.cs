@@ -472,12 +472,13 @@ namespace CaldaRen.Code
 			if (_textGoBack.Text.Length != 1 || sameEntry)
 				errorControls.Add(_comboGoBack);
 
+			// A control that is now valid loses an error icon from an earlier check.
+			errMain.SetError(_comboExplore, "");
+			errMain.SetError(_comboGoBack, "");
+
 			// OK stays disabled while either shortcut is empty or both are the same.
 			if (errorControls.Count > 0)
 			{
-				// A control that is now valid loses an error icon from an earlier check.
-				errMain.SetError(_comboExplore, "");
-				errMain.SetError(_comboGoBack, "");
 				foreach (Control control in errorControls)
 				{
 					errMain.SetIconAlignment(control, ErrorIconAlignment.TopLeft);
@@ -487,8 +488,6 @@ namespace CaldaRen.Code
 			}
 			else
 			{
-				errMain.SetError(_comboExplore, "");
-				errMain.SetError(_comboGoBack, "");
 				_buttonOK.Enabled = true;
 			}
 		}
