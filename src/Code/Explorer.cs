@@ -50,7 +50,7 @@ namespace CaldaRen.Code
         public Explorer(Manager manager, Explorer parent)
         {
             InitializeComponent();
-            Text = "Lormevia Explorer";
+            Text = GL.ApplicationName;
             _manager = manager;
             _parent = parent;
 

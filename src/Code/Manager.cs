@@ -132,7 +132,7 @@ namespace CaldaRen.Code
                 // Application.Run takes a macro name plus 30 optional arguments; this object fills
                 // the first, so the workbook macro gets a reference it can call Explore and GoBack
                 // on. Missing.Value fills the rest.
-                this._app.Run("CaldaRen.xlam!" + "CaldaRenInit", this, Missing.Value, Missing.Value,
+                this._app.Run(GL.AddinName + "!" + GL.VBAInit, this, Missing.Value, Missing.Value,
                     Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                     Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                     Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value,
@@ -208,8 +208,8 @@ namespace CaldaRen.Code
                 if (this._shortcutExplore != Settings.ShortcutExplore)
                 {
                     log.InfoFormat("Setting up shortcut key to Explore: key: {0} macro: {1}", Settings.ShortcutExplore,
-                        "CaldaRen.xlam!" + "CaldaRenExplore");
-                    this._app.OnKey(Settings.ShortcutExplore, "CaldaRen.xlam!" + "CaldaRenExplore");
+                        GL.AddinName + "!" + GL.VBAExplore);
+                    this._app.OnKey(Settings.ShortcutExplore, GL.AddinName + "!" + GL.VBAExplore);
                     // An empty cached value means nothing was bound yet, as on the first call from
                     // the constructor, so there is nothing to release.
                     if (this._shortcutExplore != string.Empty)
@@ -231,8 +231,8 @@ namespace CaldaRen.Code
                 if (this._shortcutGoBack != Settings.ShortcutGoBack)
                 {
                     log.InfoFormat("Setting up shortcut key to Go Back: key: {0} macro: {1}", Settings.ShortcutGoBack,
-                        "CaldaRen.xlam!" + "CaldaRenGoBack");
-                    this._app.OnKey(Settings.ShortcutGoBack, "CaldaRen.xlam!" + "CaldaRenGoBack");
+                        GL.AddinName + "!" + GL.VBAGoBack);
+                    this._app.OnKey(Settings.ShortcutGoBack, GL.AddinName + "!" + GL.VBAGoBack);
                     // The old key is kept when Explore has just taken it, as when the two are swapped.
                     if (this._shortcutGoBack != string.Empty && this._shortcutGoBack != this._shortcutExplore)
                     {
@@ -254,7 +254,7 @@ namespace CaldaRen.Code
                 // tells the caller that at least one shortcut may still be on its old key.
                 const string message = "Unable to set up shortcut keys for Lormevia Explorer";
                 log.Error(message, ex);
-                MessageBox.Show(message, "Lormevia Explorer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(message, GL.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             return false;
@@ -300,12 +300,12 @@ namespace CaldaRen.Code
         {
             switch (control.Id)
             {
-                case "aex2Activate":
+                case GL.CommandActivate:
                     // The activate button stays visible until activation succeeds; any Id not
                     // listed here is hidden.
                     return Activation.ActivationStatus != EActivationStatus.Activated;
 
-                case "aex22Explore":
+                case GL.CommandExploreFormula:
                     return Settings.IconInRibbonGroup;
 
                 default:
@@ -402,7 +402,7 @@ namespace CaldaRen.Code
                     {
                         // Opens the compiled help file from the install folder with the Windows
                         // HTML Help viewer.
-                        System.Diagnostics.Process.Start("hh.exe", Path.Combine(GL.InstallationPath, "CaldaRen.chm"));
+                        System.Diagnostics.Process.Start("hh.exe", Path.Combine(GL.InstallationPath, GL.HelpName));
 
                         break;
                     }
@@ -439,7 +439,7 @@ namespace CaldaRen.Code
 
                 var logOption = false;
 
-                if (manualCheck || oaDate > Convert.ToDouble((string)key.GetValue("UpdateCheck", null), System.Globalization.CultureInfo.InvariantCulture))
+                if (manualCheck || oaDate > Convert.ToDouble((string)key.GetValue(GL.RegValueName.UpdateCheck, null), System.Globalization.CultureInfo.InvariantCulture))
                 {
                     log.Info("Checking for updates");
 
@@ -485,7 +485,7 @@ namespace CaldaRen.Code
                             string message = "A new version of Lormevia Explorer (" + remoteVersion + ") is available for download.\n\n"
                                              + "Would you like to visit the website to download it?";
 
-                            if (MessageBox.Show(message, "Lormevia Explorer", MessageBoxButtons.OKCancel,
+                            if (MessageBox.Show(message, GL.ApplicationName, MessageBoxButtons.OKCancel,
                                 MessageBoxIcon.Question) == DialogResult.OK)
                             {
                                 logOption = true;
@@ -498,7 +498,7 @@ namespace CaldaRen.Code
                         }
                         else if (manualCheck)
                         {
-                            MessageBox.Show("Your version of Lormevia Explorer is up to date.", "Lormevia Explorer", MessageBoxButtons.OK,
+                            MessageBox.Show("Your version of Lormevia Explorer is up to date.", GL.ApplicationName, MessageBoxButtons.OK,
                                 MessageBoxIcon.Information);
                         }
                     }
@@ -513,7 +513,7 @@ namespace CaldaRen.Code
                     // decimal point readable whatever the user's locale.
                     oaDate += 2; // Check again after 2 days (5 days in case the user rejects the update).
                     log.InfoFormat("Next check for update at {0}", oaDate);
-                    key.SetValue("UpdateCheck", Convert.ToString(oaDate, System.Globalization.CultureInfo.InvariantCulture));
+                    key.SetValue(GL.RegValueName.UpdateCheck, Convert.ToString(oaDate, System.Globalization.CultureInfo.InvariantCulture));
                     key.Close();
 
                     // Errors are only shown on a manual check; an automatic check stays silent and
@@ -522,7 +522,7 @@ namespace CaldaRen.Code
                     {
                         if (manualCheck)
                         {
-                            MessageBox.Show(errorMessage, "Lormevia Explorer", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                            MessageBox.Show(errorMessage, GL.ApplicationName, MessageBoxButtons.OK, MessageBoxIcon.Error);
                         }
                     }
 

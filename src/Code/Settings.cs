@@ -409,7 +409,7 @@ namespace CaldaRen.Code
 				UpdateRegistry();
 				if (_iconInRibbonGroup != iconState)
 				{
-					_manager.Ribbon.InvalidateControl("aex22Explore");
+					_manager.Ribbon.InvalidateControl(GL.CommandExploreFormula);
 				}
 			}
 			else
