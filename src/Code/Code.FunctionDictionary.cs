@@ -117,16 +117,16 @@ namespace CaldaRen.Code
 							_args.Add(new FunctionArgument(parts[k], false));
 						else if (k > 0)
 						{
-							int i1 = k - 1;
-							FunctionArgument dummy = new FunctionArgument(parts[i1], false);
-							if ("123456789".IndexOf(dummy.LastChar) < 0)
+							int lastPart = k - 1;
+							FunctionArgument lastArgument = new FunctionArgument(parts[lastPart], false);
+							if ("123456789".IndexOf(lastArgument.LastChar) < 0)
 								break;
 							_period = new List<FunctionArgument>();
-							_lastExplicitIndex = Convert.ToInt32(dummy.LastChar.ToString());
-							int start = i1;
-							while (start > 0 && new FunctionArgument(parts[start - 1], false).LastChar == dummy.LastChar)
+							_lastExplicitIndex = Convert.ToInt32(lastArgument.LastChar.ToString());
+							int start = lastPart;
+							while (start > 0 && new FunctionArgument(parts[start - 1], false).LastChar == lastArgument.LastChar)
 								start--;
-							for (int i = start; i <= i1; i++)
+							for (int i = start; i <= lastPart; i++)
 								_period.Add(new FunctionArgument(parts[i], true));
 							break;
 						}
