@@ -107,7 +107,7 @@ namespace CaldaRen.Tests
 	}
 
 	/// <summary>
-	/// Answers modal dialogs from a timer while a job runs, as a user would.
+	/// Answers modal dialogs from a timer while a test runs, as a user would.
 	/// </summary>
 	static class Dialogs
 	{

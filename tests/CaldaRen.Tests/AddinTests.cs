@@ -11,9 +11,9 @@ using Xunit;
 namespace CaldaRen.Tests
 {
 	/// <summary>
-	/// One test a job of the add-in, each run through Connect and the stand-in Excel.
+	/// One test for each feature of the add-in, each run through Connect and the stand-in Excel.
 	/// </summary>
-	public class JobTests
+	public class AddinTests
 	{
 		[Fact]
 		public void Load_ConnectStartsTheAddin()
